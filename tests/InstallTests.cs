@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Microsoft.Win32;
 using HCLanguagePack;
@@ -9,26 +12,92 @@ using Xunit;
 namespace HCLanguagePack.Tests
 {
 	/// <summary>
+	/// The SQL Server stand-in of stubs/, on a free port of 127.0.0.1 and a SQLite file of the run's
+	/// own that holds the host's table.
+	/// </summary>
+	public class SqlServerHost : IDisposable
+	{
+		public static readonly string m_szRepo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+		public readonly string m_szDatabase = Path.GetTempFileName();
+		public readonly int m_iPort;
+		private readonly Process m_objServer;
+
+		public SqlServerHost()
+		{
+			TcpListener objListener = new TcpListener(IPAddress.Loopback, 0);
+			objListener.Start();
+			m_iPort = ((IPEndPoint)objListener.LocalEndpoint).Port;
+			objListener.Stop();
+			Sql(File.ReadAllText(Path.Combine(m_szRepo, "stubs/host.sql")));
+			m_objServer = Process.Start("python3", string.Format("\"{0}/stubs/sqlserver.py\" {1} \"{2}\" hcuser \"{3}\"", m_szRepo, m_iPort, m_szDatabase, InstallTests.m_szPassword));
+			for(int i = 0; i < 100; i++)
+			{
+				try
+				{
+					new TcpClient("127.0.0.1", m_iPort).Close();
+					break;
+				}
+				catch(SocketException)
+				{
+					System.Threading.Thread.Sleep(100);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Runs one statement on the SQLite file, outside the stand-in, and gives its first value.
+		/// </summary>
+		public string Sql(string szQuery)
+		{
+			ProcessStartInfo objInfo = new ProcessStartInfo("python3", "-c \"import sqlite3,sys; c=sqlite3.connect(sys.argv[1]); r=c.execute(sys.stdin.read()).fetchall(); c.commit(); print(r[0][0] if r else '')\" \"" + m_szDatabase + "\"");
+			objInfo.UseShellExecute = false;
+			objInfo.RedirectStandardInput = true;
+			objInfo.RedirectStandardOutput = true;
+			using(Process objPython = Process.Start(objInfo))
+			{
+				objPython.StandardInput.Write(szQuery);
+				objPython.StandardInput.Close();
+				string szOut = objPython.StandardOutput.ReadToEnd().Trim();
+				objPython.WaitForExit();
+				return szOut;
+			}
+		}
+
+		public void Dispose()
+		{
+			m_objServer.Kill();
+		}
+	}
+
+	/// <summary>
 	/// Each test gets a fresh working folder and install folder, and the host's registry values
 	/// in a registry folder of the run's own.
 	/// </summary>
-	public class InstallTests
+	public class InstallTests : IClassFixture<SqlServerHost>
 	{
+		public const string m_szPassword = "a stored password of 31 bytes!!";
 		private static readonly string m_szRoot = Path.Combine(Path.GetTempPath(), "hclp-" + Guid.NewGuid().ToString("N"));
 		private readonly string m_szInstall;
+		private readonly SqlServerHost m_objHost;
 
 		static InstallTests()
 		{
 			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(m_szRoot, "registry"));
 		}
 
-		public InstallTests()
+		public InstallTests(SqlServerHost objHost)
 		{
+			m_objHost = objHost;
+			objHost.Sql("DELETE FROM SignupTemplates");
 			string szTest = Path.Combine(m_szRoot, Guid.NewGuid().ToString("N"));
 			m_szInstall = Path.Combine(szTest, "install");
 			Directory.CreateDirectory(Path.Combine(szTest, "pack"));
 			Directory.SetCurrentDirectory(Path.Combine(szTest, "pack"));
 			SetKey("InstallPath", m_szInstall);
+			SetKey("DatabaseServer", "127.0.0.1," + objHost.m_iPort);
+			SetKey("DatabaseName", "HC");
+			SetKey("DBUserID", "hcuser");
+			SetKey("DBUserPassword", Convert.ToBase64String(Encoding.UTF8.GetBytes(m_szPassword)));
 			CHCommon.szError = "";
 			HCLanguagePack.szHCPath = m_szInstall;
 		}
@@ -82,9 +151,39 @@ namespace HCLanguagePack.Tests
 			SetKey("DBUserPassword", "short");
 			Assert.Equal("server=127.0.0.1,1433;database=HC;uid=hcuser;pwd=short;", new CHCDBHandler().getConnectionString());
 
-			string szPassword = "a stored password of 31 bytes!!";
-			SetKey("DBUserPassword", Convert.ToBase64String(Encoding.UTF8.GetBytes(szPassword)));
-			Assert.Equal("server=127.0.0.1,1433;database=HC;uid=hcuser;pwd=" + szPassword + ";", new CHCDBHandler().getConnectionString());
+			SetKey("DBUserPassword", Convert.ToBase64String(Encoding.UTF8.GetBytes(m_szPassword)));
+			Assert.Equal("server=127.0.0.1,1433;database=HC;uid=hcuser;pwd=" + m_szPassword + ";", new CHCDBHandler().getConnectionString());
+		}
+
+		[Fact]
+		public void UpdateSignupTemplates_RunsEveryBatchOfTheScript()
+		{
+			WriteFile("French.sql", "INSERT INTO SignupTemplates (Language) VALUES ('French');\nGO\nINSERT INTO SignupTemplates (Language) VALUES ('French');\nINSERT INTO SignupTemplates (Language) VALUES ('French');\nGO\n");
+
+			Assert.True(new CHCommon().UpdateSignupTemplates("French"));
+			Assert.Equal("3", m_objHost.Sql("SELECT COUNT(*) FROM SignupTemplates WHERE Language = 'French'"));
+		}
+
+		[Fact]
+		public void UpdateSignupTemplates_FailingBatch_RollsBackEarlierBatches()
+		{
+			WriteFile("French.sql", "INSERT INTO SignupTemplates (Language) VALUES ('French');\nGO\nINSERT INTO NoSuchTable VALUES (1);\nGO\n");
+
+			Assert.False(new CHCommon().UpdateSignupTemplates("French"));
+			Assert.Equal("Some unhandled exception has occurred while updating database.", CHCommon.szError);
+			Assert.Equal("0", m_objHost.Sql("SELECT COUNT(*) FROM SignupTemplates"));
+		}
+
+		[Fact]
+		public void UpdateSignupTemplates_MissingScriptOrWrongPassword_Fails()
+		{
+			Assert.False(new CHCommon().UpdateSignupTemplates("French"));
+			Assert.Equal("Database script file not found.", CHCommon.szError);
+
+			WriteFile("French.sql", "INSERT INTO SignupTemplates (Language) VALUES ('French');\nGO\n");
+			SetKey("DBUserPassword", "wrong");
+			Assert.False(new CHCommon().UpdateSignupTemplates("French"));
+			Assert.Equal("0", m_objHost.Sql("SELECT COUNT(*) FROM SignupTemplates"));
 		}
 	}
 }
