@@ -27,6 +27,7 @@ namespace HCLanguagePack
 		public HCLanguagePack()
 		{
 			InitializeComponent();
+			CalltoFinish = new MethodInvoker(this.Finish);
 			// The worker thread writes the label, bar and button directly, so the cross-thread
 			// check is turned off.
 			Form.CheckForIllegalCrossThreadCalls = false;
@@ -184,8 +185,6 @@ namespace HCLanguagePack
 					lblStatus.ForeColor = Color.Red;
 					lblStatus.Text = "Error : " + CHCommon.szError;
 				}
-				// CalltoFinish is never assigned, so this call throws and the empty catch below
-				// swallows it.
 				this.BeginInvoke(CalltoFinish);
             }
             catch (Exception)
