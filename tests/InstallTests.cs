@@ -4,6 +4,9 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using System.Drawing;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using HCLanguagePack;
 using HCLanguagePack.Common;
@@ -39,7 +42,7 @@ namespace HCLanguagePack.Tests
 				}
 				catch(SocketException)
 				{
-					System.Threading.Thread.Sleep(100);
+					Thread.Sleep(100);
 				}
 			}
 		}
@@ -75,6 +78,7 @@ namespace HCLanguagePack.Tests
 	/// </summary>
 	public class InstallTests : IClassFixture<SqlServerHost>
 	{
+		private const string m_szKey = @"SOFTWARE\Advanced Communications\HostingController\General";
 		public const string m_szPassword = "a stored password of 31 bytes!!";
 		private static readonly string m_szRoot = Path.Combine(Path.GetTempPath(), "hclp-" + Guid.NewGuid().ToString("N"));
 		private readonly string m_szInstall;
@@ -104,7 +108,7 @@ namespace HCLanguagePack.Tests
 
 		private static void SetKey(string szName, string szValue)
 		{
-			using(RegistryKey objKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Advanced Communications\HostingController\General"))
+			using(RegistryKey objKey = Registry.LocalMachine.CreateSubKey(m_szKey))
 				objKey.SetValue(szName, szValue);
 		}
 
@@ -114,21 +118,9 @@ namespace HCLanguagePack.Tests
 			File.WriteAllText(szPath, szText);
 		}
 
-		[Fact]
-		public void CopySteps_PutFilesUnderInstallPath_OverwritingOldCopies()
+		private static Control Find(Form objForm, string szName)
 		{
-			WriteFile("French/Contents.xml", "<Contents>new</Contents>");
-			WriteFile("INI/ErrorCodes_French.xml", "<ErrorCodes>new</ErrorCodes>");
-			string szContents = Path.Combine(m_szInstall, "Web", "Languages", "French", "Contents.xml");
-			string szErrorCodes = Path.Combine(m_szInstall, "INI", "ErrorCodes_French.xml");
-			WriteFile(szContents, "old");
-			CHCommon objCommon = new CHCommon();
-
-			Assert.True(objCommon.CopyContentXML("French"));
-			Assert.True(objCommon.CopyErrorCodesXML("French"));
-
-			Assert.Equal("<Contents>new</Contents>", File.ReadAllText(szContents));
-			Assert.Equal("<ErrorCodes>new</ErrorCodes>", File.ReadAllText(szErrorCodes));
+			return objForm.Controls.Find(szName, false)[0];
 		}
 
 		[Fact]
@@ -145,23 +137,63 @@ namespace HCLanguagePack.Tests
 		[Fact]
 		public void GetConnectionString_ReadsRegistry_DecryptsOnlyLongPassword()
 		{
-			SetKey("DatabaseServer", "127.0.0.1,1433");
-			SetKey("DatabaseName", "HC");
-			SetKey("DBUserID", "hcuser");
-			SetKey("DBUserPassword", "short");
-			Assert.Equal("server=127.0.0.1,1433;database=HC;uid=hcuser;pwd=short;", new CHCDBHandler().getConnectionString());
+			string szStart = "server=127.0.0.1," + m_objHost.m_iPort + ";database=HC;uid=hcuser;pwd=";
+			Assert.Equal(szStart + m_szPassword + ";", new CHCDBHandler().getConnectionString());
 
-			SetKey("DBUserPassword", Convert.ToBase64String(Encoding.UTF8.GetBytes(m_szPassword)));
-			Assert.Equal("server=127.0.0.1,1433;database=HC;uid=hcuser;pwd=" + m_szPassword + ";", new CHCDBHandler().getConnectionString());
+			SetKey("DBUserPassword", "short");
+			Assert.Equal(szStart + "short;", new CHCDBHandler().getConnectionString());
 		}
 
 		[Fact]
-		public void UpdateSignupTemplates_RunsEveryBatchOfTheScript()
+		public void Install_FromTheForm_WritesRowsAndBothFilesAndShowsGreen()
 		{
-			WriteFile("French.sql", "INSERT INTO SignupTemplates (Language) VALUES ('French');\nGO\nINSERT INTO SignupTemplates (Language) VALUES ('French');\nINSERT INTO SignupTemplates (Language) VALUES ('French');\nGO\n");
+			// Under the test host, the language is the name of its folder.
+			string szLanguage = new CHCommon().GetLanguages();
+			string szPack = Path.Combine(SqlServerHost.m_szRepo, "pack");
+			File.Copy(Path.Combine(szPack, "French.sql"), szLanguage + ".sql");
+			WriteFile(szLanguage + "/Contents.xml", File.ReadAllText(Path.Combine(szPack, "French/Contents.xml")));
+			WriteFile("INI/ErrorCodes_" + szLanguage + ".xml", File.ReadAllText(Path.Combine(szPack, "INI/ErrorCodes_French.xml")));
+			string szContents = Path.Combine(m_szInstall, "Web/Languages/" + szLanguage + "/Contents.xml");
+			WriteFile(szContents, "an older copy");
+			HCLanguagePack objForm = new HCLanguagePack();
 
-			Assert.True(new CHCommon().UpdateSignupTemplates("French"));
-			Assert.Equal("3", m_objHost.Sql("SELECT COUNT(*) FROM SignupTemplates WHERE Language = 'French'"));
+			objForm.Refresh();
+
+			Assert.Equal("Success: Language Pack installed successfully.", Find(objForm, "lblStatus").Text);
+			Assert.Equal(Color.Green, Find(objForm, "lblStatus").ForeColor);
+			Assert.Equal("2", m_objHost.Sql("SELECT COUNT(*) FROM SignupTemplates WHERE Language = 'French'"));
+			Assert.Equal(File.ReadAllText(Path.Combine(szPack, "French/Contents.xml")), File.ReadAllText(szContents));
+			Assert.True(File.Exists(Path.Combine(m_szInstall, "INI/ErrorCodes_" + szLanguage + ".xml")));
+		}
+
+		[Fact]
+		public void Install_NoInstallPathInRegistry_ShowsRedError()
+		{
+			using(RegistryKey objKey = Registry.LocalMachine.CreateSubKey(m_szKey))
+				objKey.DeleteValue("InstallPath");
+			HCLanguagePack objForm = new HCLanguagePack();
+
+			objForm.Refresh();
+
+			Assert.StartsWith("Error : ", Find(objForm, "lblStatus").Text);
+			Assert.EndsWith(" installation not found.", Find(objForm, "lblStatus").Text);
+			Assert.Equal(Color.Red, Find(objForm, "lblStatus").ForeColor);
+		}
+
+		[Fact]
+		public void Window_RunsTheStepsThenFinishEndsTheProgram()
+		{
+			HCLanguagePack objForm = new HCLanguagePack();
+			Thread objUI = new Thread(() => Application.Run(objForm));
+			objUI.SetApartmentState(ApartmentState.STA);
+			objUI.Start();
+			for(int i = 0; i < 100 && Find(objForm, "lblStatus").ForeColor == SystemColors.ControlText; i++)
+				Thread.Sleep(100);
+			Assert.Equal(Color.Red, Find(objForm, "lblStatus").ForeColor);
+
+			objForm.Invoke(new MethodInvoker(((Button)Find(objForm, "btnFinish")).PerformClick));
+
+			Assert.True(objUI.Join(10000));
 		}
 
 		[Fact]
