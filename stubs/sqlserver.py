@@ -10,7 +10,7 @@ PORT, DBFILE, USER, PASSWORD = int(sys.argv[1]), sys.argv[2], sys.argv[3], sys.a
 
 
 def read_message(sock):
-	kind, data = None, b""
+	data = b""
 	while True:
 		head = recv_exact(sock, 8)
 		kind, status, length = head[0], head[1], struct.unpack(">H", head[2:4])[0]

@@ -103,7 +103,6 @@ namespace HCLanguagePack.Tests
 			SetKey("DBUserID", "hcuser");
 			SetKey("DBUserPassword", Convert.ToBase64String(Encoding.UTF8.GetBytes(m_szPassword)));
 			CHCommon.szError = "";
-			HCLanguagePack.szHCPath = m_szInstall;
 		}
 
 		private static void SetKey(string szName, string szValue)
@@ -116,6 +115,11 @@ namespace HCLanguagePack.Tests
 		{
 			Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(szPath)));
 			File.WriteAllText(szPath, szText);
+		}
+
+		private static void CopyFromPack(string szFrom, string szTo)
+		{
+			WriteFile(szTo, File.ReadAllText(Path.Combine(SqlServerHost.m_szRepo, "pack", szFrom)));
 		}
 
 		private static Control Find(Form objForm, string szName)
@@ -149,10 +153,9 @@ namespace HCLanguagePack.Tests
 		{
 			// Under the test host, the language is the name of its folder.
 			string szLanguage = new CHCommon().GetLanguages();
-			string szPack = Path.Combine(SqlServerHost.m_szRepo, "pack");
-			File.Copy(Path.Combine(szPack, "French.sql"), szLanguage + ".sql");
-			WriteFile(szLanguage + "/Contents.xml", File.ReadAllText(Path.Combine(szPack, "French/Contents.xml")));
-			WriteFile("INI/ErrorCodes_" + szLanguage + ".xml", File.ReadAllText(Path.Combine(szPack, "INI/ErrorCodes_French.xml")));
+			CopyFromPack("French.sql", szLanguage + ".sql");
+			CopyFromPack("French/Contents.xml", szLanguage + "/Contents.xml");
+			CopyFromPack("INI/ErrorCodes_French.xml", "INI/ErrorCodes_" + szLanguage + ".xml");
 			string szContents = Path.Combine(m_szInstall, "Web/Languages/" + szLanguage + "/Contents.xml");
 			WriteFile(szContents, "an older copy");
 			HCLanguagePack objForm = new HCLanguagePack();
@@ -162,7 +165,7 @@ namespace HCLanguagePack.Tests
 			Assert.Equal("Success: Language Pack installed successfully.", Find(objForm, "lblStatus").Text);
 			Assert.Equal(Color.Green, Find(objForm, "lblStatus").ForeColor);
 			Assert.Equal("2", m_objHost.Sql("SELECT COUNT(*) FROM SignupTemplates WHERE Language = 'French'"));
-			Assert.Equal(File.ReadAllText(Path.Combine(szPack, "French/Contents.xml")), File.ReadAllText(szContents));
+			Assert.Equal(File.ReadAllText(szLanguage + "/Contents.xml"), File.ReadAllText(szContents));
 			Assert.True(File.Exists(Path.Combine(m_szInstall, "INI/ErrorCodes_" + szLanguage + ".xml")));
 		}
 
