@@ -200,6 +200,15 @@ namespace HCLanguagePack.Tests
 		}
 
 		[Fact]
+		public void UpdateSignupTemplates_LastBatchWithoutGo_IsRun()
+		{
+			WriteFile("French.sql", "INSERT INTO SignupTemplates (Language) VALUES ('French');\nGO\nINSERT INTO SignupTemplates (Language) VALUES ('French');\n");
+
+			Assert.True(new CHCommon().UpdateSignupTemplates("French"));
+			Assert.Equal("2", m_objHost.Sql("SELECT COUNT(*) FROM SignupTemplates"));
+		}
+
+		[Fact]
 		public void UpdateSignupTemplates_FailingBatch_RollsBackEarlierBatches()
 		{
 			WriteFile("French.sql", "INSERT INTO SignupTemplates (Language) VALUES ('French');\nGO\nINSERT INTO NoSuchTable VALUES (1);\nGO\n");

@@ -143,7 +143,7 @@ namespace HCLanguagePack.Common
 
 		/// <summary>
 		/// Runs the script in batches split on lines that are exactly "GO"; lines with spaces or
-		/// lowercase do not split. Text after the last GO is never run.
+		/// lowercase do not split. Text after the last GO runs as the final batch.
 		/// </summary>
 		public bool ExecuteScript(StreamReader stream)
 		{
@@ -177,6 +177,10 @@ namespace HCLanguagePack.Common
 						currentScript.Append(s);
 						currentScript.Append(Environment.NewLine);
 					}				
+				}
+				if(currentScript.ToString().Trim() != "")
+				{
+					objHCDBHandler.ExecuteNonQuery(currentScript.ToString());
 				}
 				objHCDBHandler.CommitTransaction();
 			}
