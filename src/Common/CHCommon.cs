@@ -128,8 +128,10 @@ namespace HCLanguagePack.Common
 				}
 				else
 				{					
-					StreamReader sr = fi.OpenText();
-					bIsTrue = ExecuteScript(sr);
+					using(StreamReader sr = fi.OpenText())
+					{
+						bIsTrue = ExecuteScript(sr);
+					}
 				}
 			}
 			catch(Exception)
