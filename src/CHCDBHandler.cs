@@ -53,9 +53,12 @@ namespace HCLanguagePack
 		}
 		public void RollBackTransaction()
 		{
-			//this will rollback the Transaction.
-			m_trans.Rollback();
-			m_trans.Dispose();
+			//this will rollback the Transaction, if the open began one.
+			if(m_trans != null)
+			{
+				m_trans.Rollback();
+				m_trans.Dispose();
+			}
 			m_transState = Enum_TransState.RolledBack;
 			this.Close();
 		}
