@@ -127,7 +127,7 @@ namespace HCLanguagePack
 			updbar.Maximum = 10;
 
 			bool
-				m_bIsSuccess = false;
+				bIsSuccess = false;
 
 			try					
 			{
@@ -144,22 +144,22 @@ namespace HCLanguagePack
 				{
                     // Order matters: the database script must succeed before any file is copied,
                     // and each copy only runs if the step before succeeded.
-                    m_bIsSuccess = objHCCommon.UpdateSignupTemplates(szLanguages);
-					if (m_bIsSuccess)
+                    bIsSuccess = objHCCommon.UpdateSignupTemplates(szLanguages);
+					if (bIsSuccess)
 					{
 						lblStatus.Text = "Copying Contents(XML)…";
-                        m_bIsSuccess = objHCCommon.CopyContentXML(szLanguages);
-						if (m_bIsSuccess)
+                        bIsSuccess = objHCCommon.CopyContentXML(szLanguages);
+						if (bIsSuccess)
 						{
                             updbar.Increment(2);
 							lblStatus.Text = "Copying Error Codes (XML)…";
-                            m_bIsSuccess = objHCCommon.CopyErrorCodesXML(szLanguages);
+                            bIsSuccess = objHCCommon.CopyErrorCodesXML(szLanguages);
 						}
 					}
 				}
 				else
 				{
-					m_bIsSuccess = false;
+					bIsSuccess = false;
 					if(szHCPath=="")
 					{
 						CHCommon.szError = "Hosting Controller installation not found.";
@@ -175,7 +175,7 @@ namespace HCLanguagePack
 				}
 
 				btnFinish.Enabled = true;
-				if(m_bIsSuccess == true)			
+				if(bIsSuccess == true)			
 				{
 					lblStatus.Text = "Success: Language Pack installed successfully.";
 					lblStatus.ForeColor = Color.Green;
